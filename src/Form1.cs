@@ -437,6 +437,7 @@ namespace WindowsClient
         }
         private void OffAllLamps()
         {
+            oldCommand = "off{}";
             try
             {
                 com.WriteLine("off{}");

@@ -7,7 +7,6 @@ import re
 import sys
 
 device = os.open(sys.argv[1], os.O_RDWR | os.O_NOCTTY)
-lit = []
 pending = b""
 while True:
     pending += os.read(device, 1024)

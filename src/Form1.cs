@@ -35,6 +35,7 @@ namespace WindowsClient
         /// <summary>
         /// -1 means no test lamps are lit. From 1 it grows by 6 on each tick that starts the
         /// worker. After 1→7→13→19→25→31, the fifth such tick turns every lamp off.
+        /// A new delivery sets it back to -1, as its lamps replace the test lamps.
         /// </summary>
         private int TestCounter = -1;
 
@@ -174,6 +175,7 @@ namespace WindowsClient
             {
                 WriteLine("Have new delivery, on lamps", false);
                 Status = "delivery";
+                TestCounter = -1;
                 OnLampDelivery();
                 requestTimer.Start();
             }

@@ -78,6 +78,17 @@ namespace WindowsClient.Tests
         }
 
         [Fact]
+        public void ADeliveryDuringTheTestCountdownKeepsItsLamps()
+        {
+            File.WriteAllText(Stubs + "service/jobs/1", "Test{2_3};");
+            Start();
+            Assert.True(Pump(() => Lamps().Length == 1));
+            Request("-", "-");
+            Assert.True(Pump(() => Window().Split(new[] { "Change status" }, StringSplitOptions.None).Length > 6));
+            Assert.Equal(new[] { "on{84}", "on{61,84}" }, Lamps());
+        }
+
+        [Fact]
         public void ServiceCommandsAreRejectedWhenBadOrDuringADelivery()
         {
             File.WriteAllText(Stubs + "service/jobs/1", "Lamps");
@@ -220,13 +231,13 @@ namespace WindowsClient.Tests
 
         /// <summary>
         /// The program stops its timer and closes its port only when its process ends; a test does
-        /// so itself, so that no form of an earlier test polls on.
+        /// so itself, so that no form of an earlier test polls on. The timer is stopped once the
+        /// worker has completed, as completing starts it again.
         /// </summary>
         public void Dispose()
         {
-            Field<System.Windows.Forms.Timer>("requestTimer").Stop();
             Pump(() => !Field<BackgroundWorker>("bw").IsBusy);
-            Application.DoEvents();
+            Field<System.Windows.Forms.Timer>("requestTimer").Stop();
             Field<SerialPort>("com").Close();
             form.Dispose();
         }

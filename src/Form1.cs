@@ -288,13 +288,12 @@ namespace WindowsClient
                         Program.DeliveryData.Clear();
                         foreach (var dd in DeliveryDatXE.Elements("DeliveryData"))
                         {
-                            XElement elementdd=dd;
                             Program.DeliveryData.Add(new DeliveryData() { 
-                                Cell=int.Parse(elementdd.Element("Cell").Value),
-                                Count=int.Parse(elementdd.Element("Count").Value),
-                                Row=int.Parse(elementdd.Element("Row").Value),
-                                RowID=new Guid(elementdd.Element("RowID").Value),
-                                Status = elementdd.Element("Status").Value
+                                Cell=int.Parse(dd.Element("Cell").Value),
+                                Count=int.Parse(dd.Element("Count").Value),
+                                Row=int.Parse(dd.Element("Row").Value),
+                                RowID=new Guid(dd.Element("RowID").Value),
+                                Status = dd.Element("Status").Value
                             });
                         }
                         status = "delivery";
@@ -329,10 +328,9 @@ namespace WindowsClient
                             XElement DeliveryDataXIMFO = XElement.Parse(data);
                             foreach (var infElement in DeliveryDataXIMFO.Elements())
                             {
-                                XElement Element = infElement;
                                 ddi.Add(new DeliveryDataInformation() { 
-                                    RowID=new Guid(Element.Element("RowID").Value),
-                                    Status = Element.Element("Status").Value
+                                    RowID=new Guid(infElement.Element("RowID").Value),
+                                    Status = infElement.Element("Status").Value
                                 });
                             }
                             if (ddi.Count == 0)
